@@ -186,3 +186,45 @@ static class Bits
     /// </summary>
     public static int Count(int value) { var count = 0; while (value != 0) { count += value & 1; value >>>= 1; } return count; }
 }
+
+/// <summary>Java's Math.round: halves round up, e.g. 144.17 gives 144 and -1.5 gives -1.</summary>
+static class JMath
+{
+    public static long Round(double value) => (long)Math.Floor(value + 0.5);
+}
+
+/// <summary>
+/// printf-style formatting for the patterns the converter passes (%d %s %b %x %X %f %%, with the -
+/// and 0 flags, a width and a precision), always culture-invariant: "%-8s" pads "MUSIC" to
+/// "MUSIC   ", "%04X" turns 54272 into "D400" and "%.2f" writes 1.5 as "1.50".
+/// </summary>
+static class JFormat
+{
+    static readonly System.Text.RegularExpressions.Regex SPEC = new(@"%(-?)(0?)(\d*)(?:\.(\d+))?([dsbxXf%])");
+    static readonly System.Globalization.CultureInfo C = System.Globalization.CultureInfo.InvariantCulture;
+
+    public static string Format(string pattern, params object[] args)
+    {
+        int next = 0;
+        return SPEC.Replace(pattern, m =>
+        {
+            char kind = m.Groups[5].Value[0];
+            if (kind == '%') return "%";
+            object arg = args[next++];
+            string text = kind switch
+            {
+                'd' => Convert.ToInt64(arg, C).ToString(C),
+                'x' => Convert.ToInt64(arg, C).ToString("x", C),
+                'X' => Convert.ToInt64(arg, C).ToString("X", C),
+                'f' => Convert.ToDouble(arg, C).ToString("F" + (m.Groups[4].Success ? m.Groups[4].Value : "6"), C),
+                _ => arg is bool b ? (b ? "true" : "false") : Convert.ToString(arg, C)
+            };
+            int width = m.Groups[3].Value.Length > 0 ? int.Parse(m.Groups[3].Value, C) : 0;
+            if (m.Groups[1].Value.Length > 0) return text.PadRight(width);
+            return text.PadLeft(width, m.Groups[2].Value.Length > 0 ? '0' : ' ');
+        });
+    }
+
+    /// <summary>Upper-case hexadecimal without prefix, as the assembler's #-numbers take it: 196 gives "C4".</summary>
+    public static string Hex(int value) => value.ToString("X", C);
+}

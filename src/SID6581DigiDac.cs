@@ -61,3 +61,22 @@ namespace Sid2Cpc
         }
     }
 }
+
+namespace Sid2Cpc
+{
+    /// <summary>
+    /// The constant-input DAC level when not every envelope is full. The three voices feed the
+    /// level in proportion to their envelopes, so it runs from the measured table level at three
+    /// full envelopes to the level of the volume nibble alone (mode bits clear, row 0 of the table)
+    /// when all three are 0. Example: volume 15 with filter mode 1 and envelopes 0xff, 0xff, 0
+    /// gives -14089 + (2638 + 14089) / 3 = -8513.
+    /// </summary>
+    internal static class SID6581DigiEnvelope
+    {
+        internal static int output(int modeVolume, int e1, int e2, int e3)
+        {
+            int full = SID6581DigiDac.LEVEL[modeVolume & 0xff], alone = SID6581DigiDac.LEVEL[modeVolume & 0x0f];
+            return alone + (full - alone) * ((e1 & 0xff) + (e2 & 0xff) + (e3 & 0xff)) / 765;
+        }
+    }
+}

@@ -51,7 +51,7 @@ namespace Sid2Cpc{
    memory.audio=new Action<Conversion.Memory>(state=>{
     int v=((NativeSID)state.sid).sample();
     if(state.second!=null)v=(v + ((NativeSID)state.second.sid).sample())/2;nativePcm.write(v);nativePcm.write(v>>8);});
-   // Bit song-1 of the speed word selects CIA timing (the $DD04/$DD05 period plus one) over a
+   // Bit song-1 of the speed word selects CIA timing (the $DC04/$DC05 period plus one) over a
    // fixed 50 or 60 Hz call; songs above 32 all use bit 31.
    bool ciaTiming=(sid.getSpeedFlags()>>Math.Min(31,song-1)&1)!=0;long played=0;
    log("Capturing native "+(sid.isRSID()?"RSID":(second==0?"PSID":"dual PSID mono mix"))+" audio for 8-kHz mono AY DAC. Cartridge capacity limits capture to 61 seconds; CPR only.");
@@ -61,7 +61,7 @@ namespace Sid2Cpc{
     if(memory is RsidMachine){
      RsidMachine rs=(RsidMachine)memory;while(rs.cycles<target)rs.step();
     }
-    else while(played<target){int cycles=ciaTiming?(memory.ram[0xdd04]&255|(memory.ram[0xdd05]&255)<<8)+1:(int)Round(clock/((sid.getFlags()>>2&3)==2?60.0:50.0));
+    else while(played<target){int cycles=ciaTiming?(memory.ram[0xdc04]&255|(memory.ram[0xdc05]&255)<<8)+1:(int)Round(clock/((sid.getFlags()>>2&3)==2?60.0:50.0));
      if(cycles<500)throw new JavaIo::IOException("Extreme PSID CIA rate is outside this capture engine's supported range.");
      // When play uses more cycles than the period, no extra time is advanced and played moves by
      // the larger amount, so the schedule never falls behind.
