@@ -17,7 +17,7 @@ namespace Sid2Cpc.Tests
         /// <summary>
         /// Voice 1 sawtooth notes, one every 8 frames: 4 intro notes, then 8 notes repeated.
         /// </summary>
-        static Conversion.Result convert(string dir)
+        internal static Conversion.Result convert(string dir)
         {
             byte[] init = { 0xA9, 0x0F, 0x8D, 0x18, 0xD4, 0xA9, 0x09, 0x8D, 0x05, 0xD4, 0xA9, 0x00, 0x8D, 0x06, 0xD4,
                 0xA9, 0x01, 0x85, 0xFB, 0xA9, 0x00, 0x85, 0xFC, 0x60 };
