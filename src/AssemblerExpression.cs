@@ -276,7 +276,7 @@ namespace Sid2Cpc
                     int s = at;
                     while (at < text.Length && (char.IsLetterOrDigit(text[at]) || "_.@".IndexOf(text[at]) >= 0))
                         at++;
-                    bool known = symbols(text.Substring(s, at - s)).HasValue;
+                    bool known = symbols(text.Substring(s, at - s).ToLowerInvariant()).HasValue;
                     if (!take(")"))
                         throw error("Missing )");
                     return known ? 1 : 0;

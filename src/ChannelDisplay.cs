@@ -183,8 +183,8 @@ namespace Sid2Cpc
                         PointF[] points = new PointF[512];
                         for (int i = 0; i < 512; i++)
                         {
-                            float xv = snapshot[channel, (((head - 512) + i) + 1024) & 1023];
-                            float yv = snapshot[channel, (((head - 500) + i) + 1024) & 1023];
+                            float xv = snapshot[channel, (((head - 524) + i) + 1024) & 1023];
+                            float yv = snapshot[channel, (((head - 512) + i) + 1024) & 1023];
                             // Both axes share the same scale about the tile centre, and the values
                             // are not clamped.
                             points[i] = new PointF((Width / 2f) + (xv * ((tileHeight / 2) - 20)), middle - (yv * ((tileHeight / 2) - 20)));

@@ -374,7 +374,7 @@ namespace Sid2Cpc
             r.profile = profile;
             // The source rate is NMI edges per captured second when NMIs occurred; otherwise it is
             // the clock over one raster frame of lineCycles times lines.
-            r.sourceHz = rm.nmiEdges > 0 ? rm.nmiEdges / (double)seconds : clock / (double)(rm.lineCycles * rm.lines);
+            r.sourceHz = rm.nmiEdges > 0 ? rm.nmiEdges * 50.0 / r.count() : clock / (double)(rm.lineCycles * rm.lines);
             // This path tracks no RAM hash, so frame comparison is the only loop search.
             MusicalLoopDetector.Match loop = FrameLoopDetector.find(r.frames);
             if (loop != null) { r.loop = loop.start; r.frames = Arrays.copyOf(r.frames, loop.end * 11);

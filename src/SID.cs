@@ -870,11 +870,11 @@ namespace Sid2Cpc
         }
         
         /// <summary>
-        /// Steps the filter RES_FILT times (23 iterations) for one input value.
+        /// Steps the filter CYCLES_PER_SAMPLE times (22 iterations) for one input value.
         /// </summary>
         protected virtual double applyFilter(double input)
         {
-            return applyFilter(input, RES_FILT);
+            return applyFilter(input, CYCLES_PER_SAMPLE);
         }
         
         /// <summary>

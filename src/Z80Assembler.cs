@@ -81,7 +81,7 @@ namespace Sid2Cpc
             {
                 // Addresses must be recomputed from scratch so pass 1 lays out code exactly as
                 // pass 0 did. `symbols` is deliberately kept so `label` can compare.
-                assembler.pc = 0; assembler.physical = 0; assembler.origin = -1; assembler.scope = ""; assembler.image.Clear();
+                assembler.pc = 0; assembler.physical = 0; assembler.origin = -1; assembler.scope = ""; assembler.image.Clear(); assembler.charset = Enumerable.ToArray<int>(Enumerable.Range(0, 256));
                 foreach (var item in lines)
                 {
                     Cancellation.Throw();

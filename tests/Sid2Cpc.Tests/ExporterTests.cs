@@ -115,5 +115,14 @@ namespace Sid2Cpc.Tests
                 }
             }
         }
+
+        [Fact]
+        public void aStringBeforeACharsetKeepsItsOwnCharacters()
+        {
+            string dir = temp();
+            File.WriteAllText(System.IO.Path.Combine(dir, "text.asm"), " org #4000\n db \"AB\"\n charset \"AB\",\"ab\"\n db \"AB\"\n");
+            Exporter.assemble(null, (Path)dir, "text.asm", "text.raw", _ => { });
+            Assert.Equal("ABab", Encoding.ASCII.GetString(File.ReadAllBytes(System.IO.Path.Combine(dir, "text.raw"))));
+        }
     }
 }

@@ -311,6 +311,17 @@ public class StudioTests
             pump(() => get<Preview>(s, "preview").Completion.IsCompleted);
             int[] drawn = paintModes(s);
             for (int mode = 0; mode < 5; mode++) Assert.True(drawn[mode] > empty[mode], "mode " + mode + ": " + drawn[mode] + " <= " + empty[mode]);
+            // Silence after a loud stretch: the X-Y trace stays on the centre, above it is dark.
+            var display = get<ChannelDisplay>(s, "display");
+            for (int i = 0; i < 3 * 1024; i++) display.Sample(1, 1, 1);
+            for (int i = 0; i < 3 * 524; i++) display.Sample(0, 0, 0);
+            get<ComboBox>(s, "visual").SelectedIndex = 2;
+            using var bitmap = new Bitmap(display.Width, display.Height);
+            display.DrawToBitmap(bitmap, new Rectangle(Point.Empty, display.Size));
+            int middle = display.Height / 3 / 2;
+            for (int y = 24; y < middle - 4; y++)
+                for (int x = display.Width / 2 - 2; x <= display.Width / 2 + 2; x++)
+                    Assert.True(bitmap.GetPixel(x, y).G < 100, "lit at " + x + "," + y);
         });
     }
 
