@@ -9,7 +9,6 @@
 using System;
 using System.Text;
 using System.IO;
-using JavaIo=System.IO;
 using Sid2Cpc;
 using static Sid2Cpc.Arrays;
 using static Sid2Cpc.JMath;
@@ -28,9 +27,9 @@ namespace Sid2Cpc{
   internal static int[] LEVELS=new int[16];static SampleDac(){for(int i=0;i<16;i++)LEVELS[i]=(int)Round(CURVE[i]/15*32767);}
   internal static Conversion.Result capture(Path input,SIDFile sid,int song,int limit,Action<string> log,Action<int> progress){
    int second=Conversion.secondAddress(input);
-   if(sid.isRSID()&&second!=0)throw new JavaIo::IOException("Dual-chip RSID execution is not supported yet.");
-   if(song<1||song>sid.getSongs())throw new JavaIo::IOException("Invalid subtune.");
-   if(sid.getEndAddress()>65536)throw new JavaIo::IOException("SID payload exceeds C64 memory.");
+   if(sid.isRSID()&&second!=0)throw new IOException("Dual-chip RSID execution is not supported yet.");
+   if(song<1||song>sid.getSongs())throw new IOException("Invalid subtune.");
+   if(sid.getEndAddress()>65536)throw new IOException("SID payload exceeds C64 memory.");
    int seconds=Math.Min(limit,61);
    int clock=(sid.getFlags()>>2&3)==2?1022727:985248;
    Conversion.Memory memory;MC6502 cpu;
@@ -46,7 +45,7 @@ namespace Sid2Cpc{
    bool irq=!sid.isRSID()&&sid.getPlayAddress()==0;int play=sid.getPlayAddress();
    // When the header play address is 0, the handler comes from the vector at $FFFE, or from $0314
    // if that is zero.
-   if(irq){play=(memory.ram[0xfffe]&255)|(memory.ram[0xffff]&255)<<8;if(play==0)play=(memory.ram[0x314]&255)|(memory.ram[0x315]&255)<<8;if(play==0)throw new JavaIo::IOException("The PSID init routine did not install an IRQ handler.");}
+   if(irq){play=(memory.ram[0xfffe]&255)|(memory.ram[0xffff]&255)<<8;if(play==0)play=(memory.ram[0x314]&255)|(memory.ram[0x315]&255)<<8;if(play==0)throw new IOException("The PSID init routine did not install an IRQ handler.");}
    ByteBuffer nativePcm=new ByteBuffer();
    memory.audio=new Action<Conversion.Memory>(state=>{
     int v=((NativeSID)state.sid).sample();
@@ -62,7 +61,7 @@ namespace Sid2Cpc{
      RsidMachine rs=(RsidMachine)memory;while(rs.cycles<target)rs.step();
     }
     else while(played<target){int cycles=ciaTiming?(memory.ram[0xdc04]&255|(memory.ram[0xdc05]&255)<<8)+1:(int)Round(clock/((sid.getFlags()>>2&3)==2?60.0:50.0));
-     if(cycles<500)throw new JavaIo::IOException("Extreme PSID CIA rate is outside this capture engine's supported range.");
+     if(cycles<500)throw new IOException("Extreme PSID CIA rate is outside this capture engine's supported range.");
      // When play uses more cycles than the period, no extra time is advanced and played moves by
      // the larger amount, so the schedule never falls behind.
      long used=Conversion.invoke(cpu,memory,play,irq);memory.advance((int)Math.Max(0,cycles-used));played+=Math.Max(cycles,used);}
@@ -72,7 +71,7 @@ namespace Sid2Cpc{
    // Each output sample averages the input samples from floor(i*44100/8000) up to
    // floor((i+1)*44100/8000); for i=1 that is samples 5 to 10.
    for(int i=0;i<outFrames;i++){int start=(int)(i*44100L/8000),end=(int)((i+1)*44100L/8000);double s=0;for(int j=start;j<end;j++)s+=(short)((pcm[j*2]&255)|(pcm[j*2+1]<<8));mono[i]=s/(end-start);peak=Math.Max(peak,Math.Abs(mono[i]));}
-   if(peak<1)throw new JavaIo::IOException("No native SID audio captured.");
+   if(peak<1)throw new IOException("No native SID audio captured.");
    // Samples below 0.2% of the peak are scanned off the end; the stream is cut to 2000 samples
    // past the last loud one only when more than 16000 are quiet.
    int end2=outFrames-1;while(end2>0&&Math.Abs(mono[end2])<peak*.002)end2--;if(outFrames-end2>16000){outFrames=Math.Min(outFrames,end2+2000);log("Removed a trailing native-audio silence; playback loops the captured audio, not a confirmed song loop.");}
@@ -86,8 +85,8 @@ namespace Sid2Cpc{
    result.sourceHz=8000;result.loop=0;log(JFormat.Format("AY DAC: %.2f seconds, %d bytes; one volume channel B, identical left/right signal, no SID note conversion.",(double)padded/RATE,padded));progress(100);return result;
   }
   internal static Path export(Conversion.Result r,Path output,bool cpr,Action<string> log){
-   if(!cpr)throw new JavaIo::IOException("Sample DAC needs a Plus/GX4000 CPR cartridge. Select CPR instead of DSK.");
-   int banks=r.dac.Length/16384;if(banks<1||banks>30)throw new JavaIo::IOException("Sample DAC exceeds cartridge capacity.");
+   if(!cpr)throw new IOException("Sample DAC needs a Plus/GX4000 CPR cartridge. Select CPR instead of DSK.");
+   int banks=r.dac.Length/16384;if(banks<1||banks>30)throw new IOException("Sample DAC exceeds cartridge capacity.");
    Path src=output.toAbsolutePath().resolveSibling(output.getFileName()+"_source");Files.createDirectories(src);Files.write(src.resolve("sample.bin"),r.dac);
    string asm=Exporter.text(Exporter.resource("sample.asm"));
    int loopStart=TextExtensions.indexOf(asm,"sample:\n"),loopEnd=TextExtensions.indexOf(asm,"sample_end:\n");
