@@ -128,7 +128,7 @@ static class Arrays
     public static T[] copyOfRange<T>(T[] input, int from, int to) { var copy = new T[to - from]; Array.Copy(input, from, copy, 0, Math.Max(0, Math.Min(input.Length - from, to - from))); return copy; }
     public static void fill<T>(T[] array, T value) => fill(array, 0, array.Length, value);
     public static void fill<T>(T[] array, int from, int to, T value) { for (int i = from; i < to; i++) array[i] = value; }
-    public static string tostring<T>(T[] values) => "[" + string.Join(", ", values) + "]";
+    public static string toString<T>(T[] values) => "[" + string.Join(", ", values) + "]";
 }
 
 static class TextExtensions

@@ -188,7 +188,7 @@ namespace Sid2Cpc
                 m.secondAddress = second;
                 m.selector = new VoiceSelector(selected, automatic);
                 log(JFormat.Format("Dual SID at $D400 / $%04X: %s", new object[] { second, automatic
-                    ? "automatic 6-to-3 reduction" : Arrays.tostring(selected) }));
+                    ? "automatic 6-to-3 reduction" : Arrays.toString(selected) }));
             }
             MC6502 cpu = new MC6502(clock);
             cpu.setMemoryDevice(m);

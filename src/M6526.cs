@@ -1487,15 +1487,15 @@ namespace Sid2Cpc
 		}
 
 		/// <summary>Get Timer A state as human-readable string.</summary>
-		public virtual String getTimerAStatestring()
+		public virtual String getTimerAStateString()
 		{
-			return getStatestring(stateA);
+			return getStateString(stateA);
 		}
 
 		/// <summary>Get Timer B state as human-readable string.</summary>
-		public virtual String getTimerBStatestring()
+		public virtual String getTimerBStateString()
 		{
-			return getStatestring(stateB);
+			return getStateString(stateB);
 		}
 
 		/// <summary>Get Timer A flipflop state (output mode).</summary>
@@ -1567,7 +1567,7 @@ namespace Sid2Cpc
 		}
 
 		/// <summary>Convert state code to human-readable string.</summary>
-		protected virtual String getStatestring(int state)
+		protected virtual String getStateString(int state)
 		{
 			switch (state)
 			{
