@@ -204,8 +204,8 @@ namespace Sid2Cpc
             // A zero play address means init installed an interrupt handler. The vector at $FFFE
             // is tried first, then the one at $0314, and the handler is invoked in interrupt mode
             // so its RTI unwinds the prepared stack.
-            bool rsidIrq = play == 0;
-            if (rsidIrq)
+            bool irq = play == 0;
+            if (irq)
             {
                 play = m.ram[0xFFFE] & 0xFF | (m.ram[0xFFFF] & 0xFF) << 8;
                 if (play == 0) play = m.ram[0x314] & 0xFF | (m.ram[0x315] & 0xFF) << 8;
@@ -239,7 +239,7 @@ namespace Sid2Cpc
             int actualRate = cia ? ((m.ram[0xDC04] & 0xFF | (m.ram[0xDC05] & 0xFF) << 8) + 1) : rate;
             double sourceHz = (double)clock / actualRate;
             MusicalLoopDetector loopDetector = new MusicalLoopDetector(sourceHz);
-            int musicalSecond = -1;
+            int loopEnd = -1;
             log(JFormat.Format("JEMU 6502 + SID: %s, %.3f Hz; output 50 Hz", new object[] {
                 cia ? "CIA timer" : (ntsc ? "NTSC VBI" : "PAL VBI"), sourceHz }));
             for (int count = 0; time < maxSeconds; count++)
@@ -247,7 +247,7 @@ namespace Sid2Cpc
                 // Re-read every call because the tune may reprogram the CIA timer while playing.
                 int intervalRate = cia ? ((m.ram[0xDC04] & 0xFF | (m.ram[0xDC05] & 0xFF) << 8) + 1) : rate;
                 if (intervalRate < 500) throw new IOException("Extreme CIA rate is outside this exporterâ€™s supported range.");
-                long used = invoke(cpu, m, play, rsidIrq);
+                long used = invoke(cpu, m, play, irq);
                 // Pads the call to a full interval. A play routine longer than the interval adds
                 // no idle time, so that interval stretches.
                 m.advance((int)Math.Max(0, intervalRate - used));
@@ -278,10 +278,10 @@ namespace Sid2Cpc
                 if (crossing != null)
                 {
                     repeated = crossing.start;
-                    musicalSecond = crossing.end;
+                    loopEnd = crossing.end;
                     loopVerified = true;
                     log(JFormat.Format("Musical loop %.2f -> %.2f s, confirmed by two further complete SID-register periods",
-                        new object[] { repeated / 50.0, musicalSecond / 50.0 }));
+                        new object[] { repeated / 50.0, loopEnd / 50.0 }));
                     break;
                 }
                 // Progress is reported every 100 calls and held at 99 until the end.
@@ -293,15 +293,15 @@ namespace Sid2Cpc
             if (!loopVerified)
             {
                 MusicalLoopDetector.Match periodic = FrameLoopDetector.find(data.toByteArray());
-                if (periodic != null) { repeated = periodic.start; musicalSecond = periodic.end; loopVerified = true;
-                    log(JFormat.Format("Musical AY loop %.2f -> %.2f s (three cycles, >=95%% agreement per voice, 40-ms tolerance)", new object[] { repeated / 50.0, musicalSecond / 50.0 })); }
+                if (periodic != null) { repeated = periodic.start; loopEnd = periodic.end; loopVerified = true;
+                    log(JFormat.Format("Musical AY loop %.2f -> %.2f s (three cycles, >=95%% agreement per voice, 40-ms tolerance)", new object[] { repeated / 50.0, loopEnd / 50.0 })); }
             }
             Result result = new Result();
             result.sid = s;
             result.frames = data.toByteArray();
             // Frames after the detected end are dropped, so playback jumps from the end back to
             // the loop frame.
-            if (musicalSecond > 0) result.frames = Arrays.copyOf(result.frames, musicalSecond * 11);
+            if (loopEnd > 0) result.frames = Arrays.copyOf(result.frames, loopEnd * 11);
             result.loop = repeated;
             result.profile = profile;
             result.sourceHz = sourceHz;
@@ -872,18 +872,18 @@ namespace Sid2Cpc
             int[] age = { 100, 100, 100 };
             for (int p = 0; p < f.Length; p += 11)
             {
-                int low = f[p + 7] & 255, out_ = 0;
+                int mixer = f[p + 7] & 255, noise = 0;
                 for (int v = 0; v < 3; v++)
                 {
                     int per = (f[p + v * 2] & 255) | ((f[p + v * 2 + 1] & 255) << 8), amp = f[p + 8 + v] & 255;
-                    if ((low & 1 << v) == 0 && amp > 0 && per >= 80 && per <= 1600)
+                    if ((mixer & 1 << v) == 0 && amp > 0 && per >= 80 && per <= 1600)
                     {
                         if (amp >= 4 && (heldAmp[v] == 0 || age[v] >= 6 && (Math.Abs(per - held[v]) > Math.Max(4, held[v] / 12) || amp - heldAmp[v] >= 3))) age[v] = 0;
                         int boost = age[v] < 2 ? 3 : age[v] < 6 ? 1 : per >= 180 ? -2 : -1;
                         f[p + 8 + v] = (byte)Math.Max(1, Math.Min(15, amp + boost));
                         // On an attack frame where all noise was off, noise with period 3 is
                         // switched on for that voice.
-                        if (age[v] == 0 && (low & 0x38) == 0x38) out_ |= 8 << v;
+                        if (age[v] == 0 && (mixer & 0x38) == 0x38) noise |= 8 << v;
                     }
                     // The unboosted period and amplitude are remembered, so boosts do not feed
                     // back into attack detection.
@@ -891,7 +891,7 @@ namespace Sid2Cpc
                     heldAmp[v] = amp;
                     age[v]++;
                 }
-                if (out_ != 0) { f[p + 6] = 3; f[p + 7] = (byte)(low & ~out_); }
+                if (noise != 0) { f[p + 6] = 3; f[p + 7] = (byte)(mixer & ~noise); }
             }
         }
 

@@ -27,7 +27,7 @@ internal class FrameLoopDetector {
 	int prefix=n-2*tail; int[] matched=new int[3];
 	// Do not stop at the first mismatch: real exports often contain isolated drum/control spikes.
 	// Sample uniformly across the tail so every voice's final part vote counts even when it is a long sustained note.
-	for (int j=0;j<384;j++) { int parent=prefix+(int)((long)j*(2*tail-1)/383); for (int c=0;c<3;c++) if (equal(events[c],parent,tail)) matched[c]++; }
+	for (int j=0;j<384;j++) { int frame=prefix+(int)((long)j*(2*tail-1)/383); for (int c=0;c<3;c++) if (equal(events[c],frame,tail)) matched[c]++; }
 	int score=Math.Min(matched[0],Math.Min(matched[1],matched[2]));
 	if (score>=360) found.add(new int[]{tail,score});
   }
@@ -46,7 +46,7 @@ internal class FrameLoopDetector {
   return null;
  }
  internal static bool equal(int[] keys,int at,int lag) {
-  int parent=at-lag; for (int d=-2;d<=2;d++) if (parent+d>=0 && parent+d<keys.Length && keys[at]==keys[parent+d]) return true; return false;
+  int earlier=at-lag; for (int d=-2;d<=2;d++) if (earlier+d>=0 && earlier+d<keys.Length && keys[at]==keys[earlier+d]) return true; return false;
  }
 }
 }

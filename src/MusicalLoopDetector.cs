@@ -25,7 +25,7 @@ internal class MusicalLoopDetector {
   if (i==trace.Length) { trace=Arrays.copyOf(trace,trace.Length*2);frames=Arrays.copyOf(frames,frames.Length*2); }
   trace[i]=traceEvent;frames[i]=frame;rolling=rolling*baseValue+traceEvent;if (i>=window) rolling-=trace[i-window]*power;
   // Advance or discard candidates on every frame; a coincidental anchor must not retain hash keys indefinitely.
-  for (int c=0;c<candidates.Count;c++) { var x=candidates[c]; int parent=x.first+i-x.second; if (trace[parent]!=traceEvent) candidates.RemoveAt(c--); else if (i-x.second>=2*x.period) return new Match(frames[x.first],frames[x.second]); }
+  for (int c=0;c<candidates.Count;c++) { var x=candidates[c]; int earlier=x.first+i-x.second; if (trace[earlier]!=traceEvent) candidates.RemoveAt(c--); else if (i-x.second>=2*x.period) return new Match(frames[x.first],frames[x.second]); }
   if (i<window-1) return null;
   var old=anchors.get(rolling);
   // Only the first index seen for a hash is kept as its anchor.

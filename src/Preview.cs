@@ -42,10 +42,10 @@
 	// Init receives the zero-based song number in A and runs from the init address, or from the
 	// load address when that is 0.
 	if (!sid.isRSID()) { cpu.setMemoryDevice(memory);cpu.setA(song-1);cpu.setFlags(0x34);Conversion.call(cpu,memory,sid.getInitAddress()==0?sid.getLoadAddress():sid.getInitAddress()); }
-	int play=sid.getPlayAddress();bool nmiInstaller=!sid.isRSID() && play==0;
+	int play=sid.getPlayAddress();bool irq=!sid.isRSID() && play==0;
 	// With no play address, the play routine comes from the vector at 0xFFFE, or from the one at
 	// 0x0314 if that is zero.
-	if (nmiInstaller) { play=memory.ram[0xfffe]|memory.ram[0xffff]<<8;if (play==0) play=memory.ram[0x0314]|memory.ram[0x0315]<<8;
+	if (irq) { play=memory.ram[0xfffe]|memory.ram[0xffff]<<8;if (play==0) play=memory.ram[0x0314]|memory.ram[0x0315]<<8;
 	 if (play==0) throw new InvalidOperationException("No IRQ handler installed.");}
 	using (var output=new WaveOutput(token)) {
 	 // 3528 bytes hold 882 stereo frames of two 16-bit samples, and the buffer is written only
@@ -74,7 +74,7 @@
 	   // on PAL), minus the cycles the play routine used.
 	   int interval=ciaTiming ? (memory.ram[0xdc04]|memory.ram[0xdc05]<<8)+1 : (int)JMath.Round(rate/(pal?50.0:60.0));
 	   if (interval<500) throw new InvalidOperationException("Extreme PSID CIA rate is unsupported.");
-	   long used=Conversion.invoke(cpu,memory,play,nmiInstaller);memory.advance((int)Math.Max(0,interval-used));
+	   long used=Conversion.invoke(cpu,memory,play,irq);memory.advance((int)Math.Max(0,interval-used));
 	  }
 	 }
 	}

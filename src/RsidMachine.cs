@@ -26,8 +26,9 @@ namespace Sid2Cpc{
    cia2.setInterruptDevice(new CallbackDevice(v=>{cia2Line=v;updateIrq();}),1);
    cpu.setCycleDevice(new CallbackDevice(tick));cpu.setA(song-1);cpu.setX(0);cpu.setY(0);cpu.setSP(0xfd);cpu.setFlags(52);
    cpu.setPC(file.getInitAddress()==0?file.getLoadAddress():file.getInitAddress());
-   // The matched case gives 65 cycles per line and 263 lines; every other value gives 63 and 312.
-   bool pal=(file.getFlags()>>2&3)==2;lineCycles=pal?65:63;lines=pal?263:312;
+   // NTSC (video flag bits 2-3 equal to 2) gives 65 cycles per line and 263 lines; every other
+   // value gives 63 and 312.
+   bool ntsc=(file.getFlags()>>2&3)==2;lineCycles=ntsc?65:63;lines=ntsc?263:312;
   }
   internal override byte[] sample(){
    if(softwareVoices!=null){byte[] raw=softwareVoices.sample(this);return selector!=null?selector.select(raw,raw):raw;}

@@ -74,7 +74,7 @@ namespace Sid2Cpc{
    if(peak<1)throw new IOException("No native SID audio captured.");
    // Samples below 0.2% of the peak are scanned off the end; the stream is cut to 2000 samples
    // past the last loud one only when more than 16000 are quiet.
-   int end2=outFrames-1;while(end2>0&&Math.Abs(mono[end2])<peak*.002)end2--;if(outFrames-end2>16000){outFrames=Math.Min(outFrames,end2+2000);log("Removed a trailing native-audio silence; playback loops the captured audio, not a confirmed song loop.");}
+   int lastLoud=outFrames-1;while(lastLoud>0&&Math.Abs(mono[lastLoud])<peak*.002)lastLoud--;if(outFrames-lastLoud>16000){outFrames=Math.Min(outFrames,lastLoud+2000);log("Removed a trailing native-audio silence; playback loops the captured audio, not a confirmed song loop.");}
    // Each 8-bit value maps to the nearest AY level around 16383.5 with a span of ±14745, so raw
    // 128 targets 16383.5 and raw 0 targets 1638.5.
    int[] codes=new int[256];for(int raw=0;raw<256;raw++){double target=16383.5+(raw-128)*14745/128.0;double best=double.MaxValue;for(int c=0;c<16;c++){double d=Math.Abs(LEVELS[c]-target);if(d<best){best=d;codes[raw]=c;}}}

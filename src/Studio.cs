@@ -237,15 +237,15 @@ sealed class Studio : Form
             // file and its settings in place.
             var file = Conversion.inspect(dialog.FileName);
             // Three hardware voices per chip, e.g. two chips give six.
-            var subtunes = Conversion.chipCount(dialog.FileName) * 3;
+            var hardwareVoices = Conversion.chipCount(dialog.FileName) * 3;
             preview.Stop();
             display.Clear();
             input = dialog.FileName; lastDirectory = System.IO.Path.GetDirectoryName(input)!; result = null;
             softwareVoices = TristarSoftSynth.matches(file);
             // Maximum is set before Value so the start song is within range; SetVoices also resets
             // each channel's routing.
-            song.Maximum = file.getSongs(); song.Value = file.getStartSong(); SetVoices(subtunes);
-            metadata.Text = file.getTitle() + "\n" + file.getAuthor() + "  /  " + file.getReleased() + "\n" + (file.isRSID() ? "RSID" : "PSID") + "  |  " + subtunes + " hardware voices" + (softwareVoices ? "  |  THCM: 4 software voices → 3 AY channels" : "") + "  |  " + System.IO.Path.GetFileName(input);
+            song.Maximum = file.getSongs(); song.Value = file.getStartSong(); SetVoices(hardwareVoices);
+            metadata.Text = file.getTitle() + "\n" + file.getAuthor() + "  /  " + file.getReleased() + "\n" + (file.isRSID() ? "RSID" : "PSID") + "  |  " + hardwareVoices + " hardware voices" + (softwareVoices ? "  |  THCM: 4 software voices → 3 AY channels" : "") + "  |  " + System.IO.Path.GetFileName(input);
             // RSID files commonly install their own digi-player/IRQ routine.
             if (file.isRSID()) { profile.SelectedItem = "Sample DAC (8 kHz, mono)"; format.SelectedIndex = 0; }
             log.Clear(); Log("Loaded " + input);
