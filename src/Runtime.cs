@@ -122,8 +122,7 @@ namespace Sid2Cpc
                 if ((ram[0x18 + ch] & 0xFF) == 0 || index >= 0x24 || instrument == 0 || instrument >= 32) continue;
                 int start = ram[0x327D + instrument] & 0xFF | ((ram[0x329D + instrument] & 0xFF) << 8);
                 int end = ram[0x32BD + instrument] & 0xFF | ((ram[0x32DD + instrument] & 0xFF) << 8);
-                int envelopeAddress = POSITION[ch];
-                int position = word(ram, envelopeAddress);
+                int position = word(ram, POSITION[ch]);
                 // The sample must start at or above 0x200, have positive length, and the current
                 // position must lie inside it; otherwise the channel stays silent.
                 if (start < 0x200 || end <= start || position < start || position >= end) continue;
@@ -153,14 +152,14 @@ namespace Sid2Cpc
                 // divisor is clamped to 1 so a zero rate cannot divide by zero.
                 double elapsed = (position - start) / Math.Max(1, sampleRate);
                 double decay = (end - start) / Math.Max(1, sampleRate);
-                bool threeChannel = sound.tonal;
+                bool tone = sound.tonal;
                 bool noise = false;
-                int ratio64 = 31;
+                int noisePeriod = 31;
                 if (!sound.tonal)
                 {
                     if (sound.percussionKind.Equals("kick"))
                     {
-                        threeChannel = true;
+                        tone = true;
                         // Kick pitch sweeps from 1.8 times down to 0.4 times a base set by the
                         // crossing rate, with a 25 ms time constant.
                         targetHz = sampleRate * Math.Max(.008, sound.crossings * .5)
@@ -174,7 +173,7 @@ namespace Sid2Cpc
                         bool hat = sound.percussionKind.Equals("hat");
                         // A hat is pure noise; any other percussion gives tone for its first 45 ms
                         // and noise from 12 ms on, so both sound together between 12 and 45 ms.
-                        threeChannel = !hat && elapsed < .045;
+                        tone = !hat && elapsed < .045;
                         noise = hat || elapsed >= .012;
                         targetHz = sampleRate / 64;
                         amplitude *= Math.Exp(-elapsed / Math.Max(.02, Math.Min(
@@ -182,7 +181,7 @@ namespace Sid2Cpc
                         // Noise period shrinks as the crossing rate rises, clamped to 1 to 31; for
                         // example a 10000 Hz rate with crossings 0.4 gives 62500 / 6000, rounded
                         // to 10.
-                        ratio64 = Math.Max(1, Math.Min(31, (int)JMath.Round(
+                        noisePeriod = Math.Max(1, Math.Min(31, (int)JMath.Round(
                             62500 / Math.Max(300, sampleRate * sound.crossings * 1.5))));
                     }
                 }
@@ -199,11 +198,11 @@ namespace Sid2Cpc
                 f[v * 2] = (byte)period; f[v * 2 + 1] = (byte)(period >> 8); f[8 + v] = (byte)volume;
                 // Clearing a mixer bit enables that voice's tone; bits 3 to 5 do the same for
                 // noise.
-                if (threeChannel) f[7] &= (byte)~(1 << v);
+                if (tone) f[7] &= (byte)~(1 << v);
                 if (noise)
                 {
                     f[7] &= (byte)~(8 << v);
-                    f[6] = (byte)ratio64;
+                    f[6] = (byte)noisePeriod;
                 }
             }
             return reduction.select(chips[0], chips[1]);

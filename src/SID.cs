@@ -121,7 +121,7 @@ namespace Sid2Cpc
         /// For each 12-bit index i it takes the sawtooth value i and a folded triangle that rises
         /// by 2 per step up to index 2047 and falls after that. It then builds each combined
         /// waveform from a bitwise AND of the two plus fixed scaling. Example: i = 3000 gives
-        /// rising = (4095 - 3000) * 2 = 2190.
+        /// triangle = (4095 - 3000) * 2 = 2190.
         /// </summary>
         protected static void initWaveformTables()
         {
@@ -132,22 +132,22 @@ namespace Sid2Cpc
             
             for (int i = 0; i < 4096; i++)
             {
-                int tri = i;
-                int rising = (i >= 2048) ? ((4095 - i) * 2) : (i * 2);
-                int falling = tri & rising;
+                int saw = i;
+                int triangle = (i >= 2048) ? ((4095 - i) * 2) : (i * 2);
+                int combined = saw & triangle;
                 // Keeps the AND result except its low two bits, which come from the OR instead, so
                 // those bits are set whenever either source has them.
-                falling = (falling & 0xffc) | ((tri | rising) & 0x03);
-                WAVE_SAW_TRI[i] = falling;
+                combined = (combined & 0xffc) | ((saw | triangle) & 0x03);
+                WAVE_SAW_TRI[i] = combined;
                 
                 // The pulse-combined tables attenuate the plain sawtooth and the folded triangle
                 // to 7/8, e.g. index 4095 gives (4095 * 7) >> 3 = 3583.
-                WAVE_PULSE_SAW[i] = (tri * 7) >> 3;
-                WAVE_PULSE_TRI[i] = (rising * 7) >> 3;
+                WAVE_PULSE_SAW[i] = (saw * 7) >> 3;
+                WAVE_PULSE_TRI[i] = (triangle * 7) >> 3;
                 
                 // The three-way mix is the sawtooth AND triangle scaled to 6/8, e.g. an AND result
                 // of 2048 becomes 1536.
-                int mix = tri & rising;
+                int mix = saw & triangle;
                 mix = (mix * 6) >> 3;
                 WAVE_PULSE_SAW_TRI[i] = mix;
             }
@@ -634,21 +634,20 @@ namespace Sid2Cpc
             {
                 // On the 6581 the curve has two linear segments meeting at 1024, e.g. 1023 gives
                 // 726.5 Hz, 1024 gives 727 Hz and 2047 gives 727 + 1023 * 6 = 6865 Hz.
-                int y = filterCutoff;
-                if (y < 1024)
+                if (filterCutoff < 1024)
                 {
-                    cutoff = 215.0 + y * 0.5;
+                    cutoff = 215.0 + filterCutoff * 0.5;
                 }
                 else
                 {
-                    cutoff = 727.0 + (y - 1024) * 6.0;
+                    cutoff = 727.0 + (filterCutoff - 1024) * 6.0;
                 }
             }
             
             // Keeps the cutoff between 1 Hz and 48% of the clock rate before the conversion.
-            double maxW0 = clockSpeed * 0.48;
+            double maxCutoff = clockSpeed * 0.48;
             if (cutoff < 1) cutoff = 1;
-            if (cutoff > maxW0) cutoff = maxW0;
+            if (cutoff > maxCutoff) cutoff = maxCutoff;
             
             // Example: 6865 Hz at the PAL clock gives 2π * 6865 / 985248 ≈ 0.0438.
             filterW0 = 2.0 * System.Math.PI * cutoff / clockSpeed;
@@ -778,9 +777,9 @@ namespace Sid2Cpc
         /// </summary>
         protected virtual double mixVoices(bool singleCycle)
         {
-            int v1Out = (int)((double)voice[0].getOutput() * outputGainA);
-            int v2Out = (int)((double)voice[1].getOutput() * outputGainB);
-            int v3Out = (int)((double)voice[2].getOutput() * outputGainC);
+            int v1Out = (int)(voice[0].getOutput() * outputGainA);
+            int v2Out = (int)(voice[1].getOutput() * outputGainB);
+            int v3Out = (int)(voice[2].getOutput() * outputGainC);
 
             double filtered = 0;
             int unfiltered = 0;
@@ -917,8 +916,8 @@ namespace Sid2Cpc
             if (sampleRate <= 0)
                 sampleRate = SAMPLE_RATE;
             
-            double cutoffHz = 16.0;
-            extFilterW0hp = 2.0 * System.Math.PI * cutoffHz / sampleRate;
+            double highPassHz = 16.0;
+            extFilterW0hp = 2.0 * System.Math.PI * highPassHz / sampleRate;
             double lowPassHz = 18000.0;
             extFilterW0lp = 2.0 * System.Math.PI * lowPassHz / sampleRate;
             
@@ -1464,12 +1463,11 @@ namespace Sid2Cpc
                     return waveformOutput;
                 }
 
-                int phase = (int)((accumulator >> 12) & 4095); // top 12 bits of 24-bit accumulator
-                int wf = waveform;
+                int phase = (accumulator >> 12) & 4095; // top 12 bits of 24-bit accumulator
 
-                if ((wf & 8) != 0)
+                if ((waveform & 8) != 0)
                 {
-                    if ((wf & 7) != 0)
+                    if ((waveform & 7) != 0)
                     {
                         // Combined noise+pulse/sawtooth/triangle: forced to 0 on hardware
                         return 0;
@@ -1480,24 +1478,24 @@ namespace Sid2Cpc
                 // Pulse compares the phase with the 12-bit pulse width: low while the phase is
                 // below it, high otherwise, and always high under test. Example: pulseWidth 2048
                 // gives a 50% duty cycle.
-                if (wf == 1)
+                if (waveform == 1)
                     return generateTriangle(phase);
-                else if (wf == 2)
+                else if (waveform == 2)
                     return phase;
-                else if (wf == 4)
+                else if (waveform == 4)
                     return (!test && phase < pulseWidth) ? 0 : 4095;
-                else if (wf == 3)
+                else if (waveform == 3)
                     return WAVE_SAW_TRI[phase];
-                else if (wf == 5)
+                else if (waveform == 5)
                 {
                     int triOut = generateTriangle(phase);
                     // The triangle value is halved to 0..2047 before indexing, so only the first
                     // half of the table is reached.
                     return (!test && phase < pulseWidth) ? 0 : WAVE_PULSE_TRI[triOut >> 1];
                 }
-                else if (wf == 6)
+                else if (waveform == 6)
                     return (!test && phase < pulseWidth) ? 0 : WAVE_PULSE_SAW[phase];
-                else if (wf == 7)
+                else if (waveform == 7)
                     return (!test && phase < pulseWidth) ? 0 : WAVE_PULSE_SAW_TRI[phase];
                 return 0;
             }
