@@ -237,8 +237,8 @@ namespace Sid2Cpc
                 s = s.substring(colon + 1).trim();
                 if (s.isEmpty()) return;
             }
-            string[] first = new Regex(@"\s+").Split(s, 2);
-            string op = first[0].ToLowerInvariant(), rest = first.Length > 1 ? first[1] : "";
+            string[] parts = new Regex(@"\s+").Split(s, 2);
+            string op = parts[0].ToLowerInvariant(), rest = parts.Length > 1 ? parts[1] : "";
             // "count equ 4" (or "count = 4") binds the mnemonic-position word, here "count", as a
             // constant.
             if (rest.toLowerCase(System.Globalization.CultureInfo.InvariantCulture).startsWith("equ ")) { symbols[qualify(op)] = eval(rest.substring(4)); return; }
@@ -272,10 +272,10 @@ namespace Sid2Cpc
                 // n,code maps one code; start,end,code maps a range. All codes wrap to 8 bits.
                 case "charset":
                     if (raw.isEmpty()) { for (int i = 0; i < 256; i++) charset[i] = i; break; }
-                    string first2 = raw.get(0);
-                    if (first2.startsWith("\"") || first2.startsWith("'"))
+                    string first = raw.get(0);
+                    if (first.startsWith("\"") || first.startsWith("'"))
                     {
-                        string from = unquote(first2);
+                        string from = unquote(first);
                         if (raw.size() != 2) throw new ArgumentException("CHARSET expects two arguments");
                         string second = raw.get(1);
                         if (second.startsWith("\"") || second.startsWith("'"))
@@ -292,7 +292,7 @@ namespace Sid2Cpc
                     }
                     else
                     {
-                        int start = eval(first2), end = raw.size() > 2 ? eval(raw.get(1)) : start, code = eval(raw.get(raw.size() - 1));
+                        int start = eval(first), end = raw.size() > 2 ? eval(raw.get(1)) : start, code = eval(raw.get(raw.size() - 1));
                         // The argument count is checked after the operands are evaluated. A
                         // one-operand numeric form reads the same operand as both start and code
                         // before it is rejected.
@@ -328,9 +328,9 @@ namespace Sid2Cpc
                 // requested range must lie within it.
                 case "incbin":
                     byte[] data = Files.readAllBytes(current.file.getParent().resolve(unquote(raw.get(0))));
-                    int start1 = raw.size() > 1 ? eval(raw.get(1)) : 0, length = raw.size() > 2 ? eval(raw.get(2)) : data.Length - start1;
-                    if (start1 < 0 || length < 0 || start1 + length > data.Length) throw new ArgumentException("INCBIN range outside file");
-                    for (int i = start1; i < start1 + length; i++) emit(data[i] & 255); break;
+                    int startOffset = raw.size() > 1 ? eval(raw.get(1)) : 0, length = raw.size() > 2 ? eval(raw.get(2)) : data.Length - startOffset;
+                    if (startOffset < 0 || length < 0 || startOffset + length > data.Length) throw new ArgumentException("INCBIN range outside file");
+                    for (int i = startOffset; i < startOffset + length; i++) emit(data[i] & 255); break;
                 // `db` strings emit each character through `charset`, and characters above 255 are
                 // refused. `dw` emits little-endian words, and `defi` emits four bytes, lowest
                 // first. Terms come from `raw`, so the word operators rewritten by `operand` are
@@ -363,12 +363,12 @@ namespace Sid2Cpc
                 case "im": { int mode = eval(f[0]); if (mode < 0 || mode > 2) throw new ArgumentException("IM must be 0, 1 or 2"); emit(0xED, mode == 0 ? 0x46 : mode == 1 ? 0x56 : 0x5E); break; }
                 // The restart address is added to the base opcode: rst 8 gives 0xC7+8=0xCF.
                 case "rst": { int v = eval(f[0]); if (v < 0 || v > 56 || v % 8 != 0) throw new ArgumentException("RST requires 0,8,..56"); emit(0xC7 + v); break; }
-                // The list position i3 encodes the opcode as 0xA0 + (i3/4)*8 + i3%4. For example,
-                // cpir is at 9, giving 0xA0+16+1=0xB1. `ldir` is in the list but has its own case
-                // below.
+                // The list position encodes the opcode as 0xA0 + (position/4)*8 + position%4. For
+                // example, cpir is at 9, giving 0xA0+16+1=0xB1. `ldir` is in the list but has its own
+                // case below.
                 case "ldi": case "ldd": case "lddr": case "cpi": case "cpir": case "cpd": case "cpdr":
                 case "ini": case "inir": case "ind": case "indr": case "outi": case "otir": case "outd": case "otdr":
-                    { int i3 = Arrays.asList("ldi", "cpi", "ini", "outi", "ldd", "cpd", "ind", "outd", "ldir", "cpir", "inir", "otir", "lddr", "cpdr", "indr", "otdr").indexOf(op); emit(0xED, 0xA0 + (i3 / 4) * 8 + (i3 % 4)); break; }
+                    { int position = Arrays.asList("ldi", "cpi", "ini", "outi", "ldd", "cpd", "ind", "outd", "ldir", "cpir", "inir", "otir", "lddr", "cpdr", "indr", "otdr").indexOf(op); emit(0xED, 0xA0 + (position / 4) * 8 + (position % 4)); break; }
                 // With no operand a single NOP is emitted; otherwise the operand is a repeat
                 // count.
                 case "nop": { int n = f.Length == 0 ? 1 : eval(f[0]); if (n < 0 || n > 65536) throw new ArgumentException("Invalid NOP count"); for (int i = 0; i < n; i++) emit(0); break; }
@@ -433,7 +433,7 @@ namespace Sid2Cpc
                 // The list position times 8 is the CB-page base, and an optional second operand is
                 // the copy destination used by indexed forms in `cb`.
                 case "rlc": case "rrc": case "rl": case "rr": case "sla": case "sra": case "sll": case "srl":
-                    { int i3 = Arrays.asList("rlc", "rrc", "rl", "rr", "sla", "sra", "sll", "srl").indexOf(op); cb(f[0], i3 * 8, f.Length > 1 ? f[1] : null); break; }
+                    { int position = Arrays.asList("rlc", "rrc", "rl", "rr", "sla", "sra", "sll", "srl").indexOf(op); cb(f[0], position * 8, f.Length > 1 ? f[1] : null); break; }
                 case "bit": case "res": case "set":
                     {
                         // The bit number is range-checked only in the final pass.
@@ -446,10 +446,10 @@ namespace Sid2Cpc
                 // are valid, giving 0x20+cond*8.
                 case "jr": case "djnz":
                     {
-                        int op3 = op.equals("djnz") ? 0x10 : 0x18; string target = f[f.Length - 1];
-                        if (f.Length == 2) { int cond = condition(f[0]); if (cond < 0 || cond > 3) throw new ArgumentException("Unsupported instruction or directive: " + s); op3 = 0x20 + cond * 8; }
+                        int opcode = op.equals("djnz") ? 0x10 : 0x18; string target = f[f.Length - 1];
+                        if (f.Length == 2) { int cond = condition(f[0]); if (cond < 0 || cond > 3) throw new ArgumentException("Unsupported instruction or directive: " + s); opcode = 0x20 + cond * 8; }
                         int distance = eval(target) - (pc + 2); if (pass == 1 && (distance < -128 || distance > 127)) throw new ArgumentException("Relative branch out of range");
-                        emit(op3, distance); break;
+                        emit(opcode, distance); break;
                     }
                 case "jp": case "call":
                     {
@@ -495,15 +495,15 @@ namespace Sid2Cpc
                         if (f.Length == 2 && !f[0].equals("a")) throw new ArgumentException("Unsupported instruction or directive: " + s);
                         string last = f[f.Length - 1];
                         if (halfPrefix(last) != 0)
-                        { int i3 = Arrays.asList("add", "adc", "sub", "sbc", "and", "xor", "or", "cp").indexOf(op); emit(halfPrefix(last), 0x80 + 8 * i3 + halfReg(last)); break; }
+                        { int position = Arrays.asList("add", "adc", "sub", "sbc", "and", "xor", "or", "cp").indexOf(op); emit(halfPrefix(last), 0x80 + 8 * position + halfReg(last)); break; }
                         if (pair(last) >= 0 || index(last) != 0) throw new ArgumentException("Invalid ALU operand");
-                        int i3b = Arrays.asList("add", "adc", "sub", "sbc", "and", "xor", "or", "cp").indexOf(op);
+                        int operation = Arrays.asList("add", "adc", "sub", "sbc", "and", "xor", "or", "cp").indexOf(op);
                         int r = reg(last);
                         // The opcode is 0x80+8*op+r, so xor b gives 0x80+40+0=0xA8. The immediate
                         // form is 0xC6+8*op, so cp n gives 0xFE.
-                        if (indexed(last) != 0) { emit(indexed(last), 0x86 + 8 * i3b, offset(last)); }
-                        else if (r >= 0) { emit(0x80 + 8 * i3b + r); }
-                        else { emit(0xC6 + 8 * i3b); byteValue(eval(last)); }
+                        if (indexed(last) != 0) { emit(indexed(last), 0x86 + 8 * operation, offset(last)); }
+                        else if (r >= 0) { emit(0x80 + 8 * operation + r); }
+                        else { emit(0xC6 + 8 * operation); byteValue(eval(last)); }
                         break;
                     }
                 default: throw new ArgumentException("Unsupported instruction or directive: " + s);
