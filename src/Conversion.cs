@@ -171,7 +171,7 @@ namespace Sid2Cpc
             // Header flag bits 2-3 equal to 2 select NTSC, whose interval is clock/60 rounded,
             // 17045 cycles. PAL uses 19705 cycles, so 985248 / 19705 gives about 50.0 Hz.
             bool ntsc = (s.getFlags() >> 2 & 3) == 2;
-            int clock = ntsc ? 1022727 : 985248;
+            int clock = ntsc ? SID.NTSC_CLOCK : SID.PAL_CLOCK;
             int rate = ntsc ? (int)JMath.Round(clock / 60.0) : 19705;
             // Flag bits 4-5 choose the chip model: any value except 1 builds the chip as an 8580.
             // The second chip reads bits 6-7 the same way.
@@ -339,7 +339,7 @@ namespace Sid2Cpc
                     || selected[2] < 0 || selected[2] > 2 || selected[0] == selected[1] || selected[0] == selected[2]
                     || selected[1] == selected[2])
                 throw new IOException("Select three different available SID voices.");
-            int clock = (s.getFlags() >> 2 & 3) == 2 ? 1022727 : 985248;
+            int clock = (s.getFlags() >> 2 & 3) == 2 ? SID.NTSC_CLOCK : SID.PAL_CLOCK;
             RsidMachine rm = new RsidMachine(s, clock, song);
             // For a recognized software sample player, voices are taken from that player's own
             // state rather than from the chip.

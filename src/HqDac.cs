@@ -109,7 +109,7 @@ namespace Sid2Cpc {
             if (sid.isRSID() && second != 0) throw new System.IO.IOException("Dual-chip RSID is not supported.");
             // Flag bits 2–3 choose between two CPU clock rates; the same test later chooses 60 or
             // 50 calls per second for the play routine.
-            int hz = (sid.getFlags() >> 2 & 3) == 2 ? 1022727 : 985248;
+            int hz = (sid.getFlags() >> 2 & 3) == 2 ? SID.NTSC_CLOCK : SID.PAL_CLOCK;
             // RSID files run on their own machine. Other files get plain memory with the data
             // copied in and init called with A = song − 1.
             Conversion.Memory memory = sid.isRSID() ? new RsidMachine(sid, hz, song) : new Conversion.Memory(hz, (sid.getFlags() >> 4 & 3) != 1);
@@ -138,7 +138,7 @@ namespace Sid2Cpc {
             };
             log(JFormat.Format("HQ stereo %.3f Hz: A + 0.75 B left, 0.75 B + C right; 4-MB RAM folder export.", RATE));
             log("Each sample byte: low nibble left/AY A, high nibble right/AY C; Stereo uses A/C; single-sided captures are centered on B after analysis. Pure D418 digis retain their shared mono signal.");
-            if (limit * RATE > 4194304) log(JFormat.Format("4-MB capacity limits capture to %.2f seconds.", 4194304.0 / RATE));
+            if (limit * RATE > CAPACITY) log(JFormat.Format("4-MB capacity limits capture to %.2f seconds.", CAPACITY / RATE));
             // The speed bit is taken per subtune, and subtunes beyond 32 share bit 31.
             bool speed = (sid.getSpeedFlags() >> System.Math.Min(31, song - 1) & 1) != 0; long clocks = 0;
             while (!sampler.full()) {

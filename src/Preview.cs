@@ -32,7 +32,7 @@
    Start(delegate(CancellationToken token) {
 	var sid=Conversion.inspect((Path)file);
 	// Video flag bits 2-3 equal to 2 select 1022727 Hz, and any other value selects 985248 Hz.
-	bool pal=(sid.getFlags()>>2&3)!=2;int rate=pal ? 985248 : 1022727;
+	bool pal=(sid.getFlags()>>2&3)!=2;int rate=pal ? SID.PAL_CLOCK : SID.NTSC_CLOCK;
 	int secondAddress=Conversion.secondAddress((Path)file);
 	if (sid.isRSID() && secondAddress!=0) throw new InvalidOperationException("Dual-chip RSID is not supported.");
 	Conversion.Memory memory=sid.isRSID() ? new RsidMachine(sid,rate,song) : new Conversion.Memory(rate,(sid.getFlags()>>4&3)!=1);

@@ -303,7 +303,7 @@ namespace Sid2Cpc
         /// <summary>
         /// Defaults to the PAL clock and the 6581 model.
         /// </summary>
-        public SID() : this(985248, false)
+        public SID() : this(PAL_CLOCK, false)
         {
         }
 

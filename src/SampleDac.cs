@@ -31,7 +31,7 @@ namespace Sid2Cpc{
    if(song<1||song>sid.getSongs())throw new IOException("Invalid subtune.");
    if(sid.getEndAddress()>65536)throw new IOException("SID payload exceeds C64 memory.");
    int seconds=Math.Min(limit,61);
-   int clock=(sid.getFlags()>>2&3)==2?1022727:985248;
+   int clock=(sid.getFlags()>>2&3)==2?SID.NTSC_CLOCK:SID.PAL_CLOCK;
    Conversion.Memory memory;MC6502 cpu;
    if(sid.isRSID()){
     RsidMachine rs=new RsidMachine(sid,clock,song);memory=rs;cpu=rs.cpu;
@@ -67,10 +67,10 @@ namespace Sid2Cpc{
      long used=Conversion.invoke(cpu,memory,play,irq);memory.advance((int)Math.Max(0,cycles-used));played+=Math.Max(cycles,used);}
     progress((call+1)*80/seconds);
    }
-   byte[] pcm=nativePcm.toByteArray();int frames=pcm.Length/2;int outFrames=Math.Min(seconds*RATE,(int)(frames*8000L/44100));double[] mono=new double[outFrames];double peak=0;
+   byte[] pcm=nativePcm.toByteArray();int frames=pcm.Length/2;int outFrames=Math.Min(seconds*RATE,(int)((long)frames*RATE/44100));double[] mono=new double[outFrames];double peak=0;
    // Each output sample averages the input samples from floor(i*44100/8000) up to
    // floor((i+1)*44100/8000); for i=1 that is samples 5 to 10.
-   for(int i=0;i<outFrames;i++){int start=(int)(i*44100L/8000),end=(int)((i+1)*44100L/8000);double s=0;for(int j=start;j<end;j++)s+=(short)((pcm[j*2]&255)|(pcm[j*2+1]<<8));mono[i]=s/(end-start);peak=Math.Max(peak,Math.Abs(mono[i]));}
+   for(int i=0;i<outFrames;i++){int start=(int)(i*44100L/RATE),end=(int)((i+1)*44100L/RATE);double s=0;for(int j=start;j<end;j++)s+=(short)((pcm[j*2]&255)|(pcm[j*2+1]<<8));mono[i]=s/(end-start);peak=Math.Max(peak,Math.Abs(mono[i]));}
    if(peak<1)throw new IOException("No native SID audio captured.");
    // Samples below 0.2% of the peak are scanned off the end; the stream is cut to 2000 samples
    // past the last loud one only when more than 16000 are quiet.
@@ -82,7 +82,7 @@ namespace Sid2Cpc{
    int padded=(outFrames+16383)/16384*16384;byte[] dac=new byte[padded];Arrays.fill(dac,(byte)codes[128]);
    for(int i=0;i<outFrames;i++){int raw=(int)Round(128+mono[i]/peak*127);raw=Math.Max(0,Math.Min(255,raw));dac[i]=(byte)codes[raw];}
    var result=new Conversion.Result();result.sid=sid;result.profile=PROFILE;result.dac=dac;result.packed=dac;result.frames=new byte[(padded*50+RATE-1)/RATE*11];
-   result.sourceHz=8000;result.loop=0;log(JFormat.Format("AY DAC: %.2f seconds, %d bytes; one volume channel B, identical left/right signal, no SID note conversion.",(double)padded/RATE,padded));progress(100);return result;
+   result.sourceHz=RATE;result.loop=0;log(JFormat.Format("AY DAC: %.2f seconds, %d bytes; one volume channel B, identical left/right signal, no SID note conversion.",(double)padded/RATE,padded));progress(100);return result;
   }
   internal static Path export(Conversion.Result r,Path output,bool cpr,Action<string> log){
    if(!cpr)throw new IOException("Sample DAC needs a Plus/GX4000 CPR cartridge. Select CPR instead of DSK.");
