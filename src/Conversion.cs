@@ -172,7 +172,7 @@ namespace Sid2Cpc
             // 17045 cycles. PAL uses 19705 cycles, so 985248 / 19705 gives about 50.0 Hz.
             bool ntsc = (s.getFlags() >> 2 & 3) == 2;
             int clock = ntsc ? SID.NTSC_CLOCK : SID.PAL_CLOCK;
-            int rate = ntsc ? (int)JMath.Round(clock / 60.0) : 19705;
+            int vbiInterval = ntsc ? (int)JMath.Round(clock / 60.0) : 19705;
             // Flag bits 4-5 choose the chip model: any value except 1 builds the chip as an 8580.
             // The second chip reads bits 6-7 the same way.
             Memory m = new Memory(clock, (s.getFlags() >> 4 & 3) != 1);
@@ -236,8 +236,8 @@ namespace Sid2Cpc
             // Maps each RAM state hash to the output frame count at which it was first seen.
             Map<StateKey, int?> seen = new Map<StateKey, int?>();
             ByteBuffer data = new ByteBuffer();
-            int actualRate = cia ? ((m.ram[0xDC04] & 0xFF | (m.ram[0xDC05] & 0xFF) << 8) + 1) : rate;
-            double sourceHz = (double)clock / actualRate;
+            int firstInterval = cia ? ((m.ram[0xDC04] & 0xFF | (m.ram[0xDC05] & 0xFF) << 8) + 1) : vbiInterval;
+            double sourceHz = (double)clock / firstInterval;
             MusicalLoopDetector loopDetector = new MusicalLoopDetector(sourceHz);
             int loopEnd = -1;
             log(JFormat.Format("JEMU 6502 + SID: %s, %.3f Hz; output 50 Hz", new object[] {
@@ -245,12 +245,12 @@ namespace Sid2Cpc
             for (int count = 0; time < maxSeconds; count++)
             {
                 // Re-read every call because the tune may reprogram the CIA timer while playing.
-                int intervalRate = cia ? ((m.ram[0xDC04] & 0xFF | (m.ram[0xDC05] & 0xFF) << 8) + 1) : rate;
-                if (intervalRate < 500) throw new IOException("Extreme CIA rate is outside this exporterâ€™s supported range.");
+                int interval = cia ? ((m.ram[0xDC04] & 0xFF | (m.ram[0xDC05] & 0xFF) << 8) + 1) : vbiInterval;
+                if (interval < 500) throw new IOException("Extreme CIA rate is outside this exporterâ€™s supported range.");
                 long used = invoke(cpu, m, play, irq);
                 // Pads the call to a full interval. A play routine longer than the interval adds
                 // no idle time, so that interval stretches.
-                m.advance((int)Math.Max(0, intervalRate - used));
+                m.advance((int)Math.Max(0, interval - used));
                 StateKey key = new StateKey(m.stateA, m.stateB);
                 int? previous = seen.get(key);
                 // The same RAM hash seen more than 100 output frames earlier means the player is
@@ -267,14 +267,14 @@ namespace Sid2Cpc
                 // run, and is merged into the window as well.
                 byte[] frame = m.sample();
                 window.add(frame);
-                time += intervalRate / (double)clock;
+                time += interval / (double)clock;
                 // Emits one output frame per elapsed 0.02 s. At 60 Hz some intervals emit none and
                 // the window keeps merging. At slower rates an interval can emit two frames; the
                 // second is a copy of this frame, because take empties the window.
                 for (; nextSample <= time + 1e-9; nextSample += 0.02) data.write(window.take(frame));
                 // The detector gets this interval's register event together with the current
                 // output frame count; a match supplies start and end frame indices.
-                MusicalLoopDetector.Match crossing = loopDetector.add(MusicalLoopDetector.traceEvent(m, intervalRate), data.size() / 11);
+                MusicalLoopDetector.Match crossing = loopDetector.add(MusicalLoopDetector.traceEvent(m, interval), data.size() / 11);
                 if (crossing != null)
                 {
                     repeated = crossing.start;
