@@ -122,10 +122,10 @@ namespace Sid2Cpc {
             }
             MC6502 cpu = sid.isRSID() ? ((RsidMachine) memory).cpu : new MC6502(hz);
             if (!sid.isRSID()) { cpu.setMemoryDevice(memory); cpu.setA(song - 1); cpu.setFlags(0x34); Conversion.call(cpu, memory, sid.getInitAddress() == 0 ? sid.getLoadAddress() : sid.getInitAddress()); }
-            int play = sid.getPlayAddress(); bool raster = !sid.isRSID() && play == 0;
+            int play = sid.getPlayAddress(); bool irq = !sid.isRSID() && play == 0;
             // Without a play address, the handler is taken from the IRQ vector at $FFFE/$FFFF,
             // then from the vector at 788/789. If both are 0, the capture fails.
-            if (raster) { play = memory.ram[0xFFFE] & 255 | (memory.ram[0xFFFF] & 255) << 8; if (play == 0) play = memory.ram[788] & 255 | (memory.ram[789] & 255) << 8; if (play == 0) throw new System.IO.IOException("No IRQ handler installed."); }
+            if (irq) { play = memory.ram[0xFFFE] & 255 | (memory.ram[0xFFFF] & 255) << 8; if (play == 0) play = memory.ram[788] & 255 | (memory.ram[789] & 255) << 8; if (play == 0) throw new System.IO.IOException("No IRQ handler installed."); }
             // Capacity is the smaller of limit seconds at RATE and the 4 MB limit.
             int capacity = (int) Math.Min(CAPACITY, Math.Floor(limit * RATE));
             StereoResampler sampler = new StereoResampler(capacity);
@@ -140,7 +140,7 @@ namespace Sid2Cpc {
             log("Each sample byte: low nibble left/AY A, high nibble right/AY C; Stereo uses A/C; single-sided captures are centered on B after analysis. Pure D418 digis retain their shared mono signal.");
             if (limit * RATE > CAPACITY) log(JFormat.Format("4-MB capacity limits capture to %.2f seconds.", CAPACITY / RATE));
             // The speed bit is taken per subtune, and subtunes beyond 32 share bit 31.
-            bool speed = (sid.getSpeedFlags() >> System.Math.Min(31, song - 1) & 1) != 0; long clocks = 0;
+            bool ciaTiming = (sid.getSpeedFlags() >> System.Math.Min(31, song - 1) & 1) != 0; long clocks = 0;
             while (!sampler.full()) {
                 if (Cancellation.Check()) throw new OperationCanceledException();
                 if (memory is RsidMachine) ((RsidMachine) memory).step();
@@ -149,9 +149,9 @@ namespace Sid2Cpc {
                     // $DC04/$DC05 plus 1 clock; otherwise it is the clock rate divided by 50 or
                     // 60. After each call, memory advances by the clocks the play call left
                     // unused, so calls stay one interval apart unless a call runs longer.
-                    int interval = speed ? ((memory.ram[0xDC04] & 255 | (memory.ram[0xDC05] & 255) << 8) + 1) : (int) Math.Round(hz / ((sid.getFlags() >> 2 & 3) == 2 ? 60d : 50d));
+                    int interval = ciaTiming ? ((memory.ram[0xDC04] & 255 | (memory.ram[0xDC05] & 255) << 8) + 1) : (int) Math.Round(hz / ((sid.getFlags() >> 2 & 3) == 2 ? 60d : 50d));
                     if (interval < 500) throw new System.IO.IOException("Extreme CIA rate is not supported.");
-                    long used = Conversion.invoke(cpu, memory, play, raster); memory.advance((int) Math.Max(0, interval - used)); clocks += Math.Max(interval, used);
+                    long used = Conversion.invoke(cpu, memory, play, irq); memory.advance((int) Math.Max(0, interval - used)); clocks += Math.Max(interval, used);
                 }
                 // Progress is reported about once per second of output and scaled to 0–90, leaving
                 // the rest for analysis and packing.
